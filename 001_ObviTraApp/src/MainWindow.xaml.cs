@@ -51,16 +51,16 @@ public partial class MainWindow : Window
 
         SidesBox.ItemsSource = new[]
         {
-            new Choice<Sides>("Printer default", Sides.Default),
+            new Choice<Sides>("Printer default", Sides.PrinterDefault),
             new Choice<Sides>("1-sided", Sides.OneSided),
-            new Choice<Sides>("2-sided (long edge)", Sides.TwoSidedLong),
-            new Choice<Sides>("2-sided (short edge)", Sides.TwoSidedShort),
+            new Choice<Sides>("2-sided (long edge)", Sides.TwoSidedLongEdge),
+            new Choice<Sides>("2-sided (short edge)", Sides.TwoSidedShortEdge),
         };
         ColorBox.ItemsSource = new[]
         {
-            new Choice<ColorMode>("Printer default", ColorMode.Default),
+            new Choice<ColorMode>("Printer default", ColorMode.PrinterDefault),
             new Choice<ColorMode>("Colour", ColorMode.Color),
-            new Choice<ColorMode>("Black & white", ColorMode.Monochrome),
+            new Choice<ColorMode>("Black & white", ColorMode.BlackAndWhite),
         };
 
         SidesBox.SelectedValue = _settings.Sides;
@@ -326,8 +326,8 @@ public partial class MainWindow : Window
 
     private void OnRetryFailed(object sender, RoutedEventArgs e)
     {
-        // Jobs whose Method is OpenedInApp are left as they are.
-        foreach (var job in _jobs.Where(j => j.Status == JobStatus.Error && j.Method != PrintMethod.OpenedInApp))
+        // Jobs whose Method is ShellApp are left as they are.
+        foreach (var job in _jobs.Where(j => j.Status == JobStatus.Failed && j.Method != PrintMethod.ShellApp))
         {
             // During a run the runner's next() picks these up straight away. Otherwise they wait
             // for Print, even with auto-print on.
@@ -339,7 +339,7 @@ public partial class MainWindow : Window
 
     private void OnPrintAgain(object sender, RoutedEventArgs e)
     {
-        foreach (var job in Selected.Where(j => j.Status != JobStatus.Printing && j.Method != PrintMethod.OpenedInApp))
+        foreach (var job in Selected.Where(j => j.Status != JobStatus.Printing && j.Method != PrintMethod.ShellApp))
         {
             job.Status = JobStatus.Waiting;
             job.Message = null;
@@ -509,10 +509,10 @@ public partial class MainWindow : Window
         {
             UpdateUi();
             summary = await _runner.RunAsync(
-                next: () => _jobs.FirstOrDefault(j => j.IsWaiting),
+                nextJob: () => _jobs.FirstOrDefault(j => j.IsWaiting),
                 printer: printer,
                 options: () => _settings.ToOptions(),
-                cancel: _stop.Token,
+                stopAfterCurrent: _stop.Token,
                 abort: _abort.Token);
         }
         catch (Exception ex)
@@ -543,8 +543,8 @@ public partial class MainWindow : Window
 
     private void OnJobFinished(PrintJob job)
     {
-        // Any finished status other than Error counts as done.
-        if (job.Status == JobStatus.Error) _runFailed++;
+        // Any finished status other than Failed counts as done.
+        if (job.Status == JobStatus.Failed) _runFailed++;
         else _runDone++;
         UpdateUi();
     }
@@ -558,7 +558,7 @@ public partial class MainWindow : Window
         var running = _runner.IsRunning;
         var waiting = _jobs.Count(j => j.IsWaiting);
         var done = _jobs.Count(j => j.IsDone);
-        var failed = _jobs.Count(j => j.Status == JobStatus.Error);
+        var failed = _jobs.Count(j => j.Status == JobStatus.Failed);
 
         // The two states of the printer picker never show at once.
         PrinterBox.Visibility = Locked ? Visibility.Collapsed : Visibility.Visible;

@@ -58,9 +58,9 @@ public sealed class WindowsPrintBackend : IPrintBackend
         PrintOptions options, CancellationToken abort) => job.Method switch
     {
         PrintMethod.Document => PrintDocumentAsync(job.FullPath, printer, options, abort),
-        PrintMethod.ImageDocument => PrintImageAsync(job.FullPath, printer, options, abort),
+        PrintMethod.Image => PrintImageAsync(job.FullPath, printer, options, abort),
         PrintMethod.Text => OnStaThread(() => PrintText(job.FullPath, printer, options)),
-        PrintMethod.Application => PrintWithAppAsync(job, printer, options, abort),
+        PrintMethod.ShellApp => PrintWithAppAsync(job, printer, options, abort),
         _ => Task.FromResult(PrintResult.Fail("This kind of file can't be printed")),
     };
 
@@ -217,7 +217,7 @@ public sealed class WindowsPrintBackend : IPrintBackend
 
         ticket.OutputColor = options.Color switch
         {
-            ColorMode.Monochrome => OutputColor.Monochrome,
+            ColorMode.BlackAndWhite => OutputColor.Monochrome,
             ColorMode.Color => OutputColor.Color,
             _ => ticket.OutputColor,
         };
