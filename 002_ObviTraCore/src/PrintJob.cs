@@ -27,6 +27,7 @@ public sealed class PrintJob : INotifyPropertyChanged
         [".htm"] = FileCategory.Web, [".html"] = FileCategory.Web,
     };
 
+    private readonly FileCategory category;
     private int number;
     private JobStatus status;
     private string? message;
@@ -34,17 +35,16 @@ public sealed class PrintJob : INotifyPropertyChanged
     public PrintJob(string fullPath)
     {
         FullPath = fullPath;
-        Category = Categories.GetValueOrDefault(Path.GetExtension(fullPath), FileCategory.Other);
+        category = Categories.GetValueOrDefault(Path.GetExtension(fullPath), FileCategory.Other);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public string FullPath { get; }
     public string Name => Path.GetFileName(FullPath);
-    public FileCategory Category { get; }
 
     /// Which of the backend's paths prints this file.
-    public PrintMethod Method => Category switch
+    public PrintMethod Method => category switch
     {
         FileCategory.Pdf or FileCategory.Xps or FileCategory.Ebook => PrintMethod.Document,
         FileCategory.Image => PrintMethod.Image,
@@ -54,7 +54,7 @@ public sealed class PrintJob : INotifyPropertyChanged
     };
 
     /// The kind as messages name it, as in "Sent to the Word app".
-    public string KindLabel => Category.ToString();
+    public string KindLabel => category.ToString();
 
     public int Number { get => number; set => Set(ref number, value); }
     public JobStatus Status { get => status; set => Set(ref status, value); }
