@@ -54,9 +54,14 @@ public partial class App : Application
                 await using var pipe = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
                 await pipe.WaitForConnectionAsync();
-                using var reader = new StreamReader(pipe);
                 var paths = new List<string>();
-                while (await reader.ReadLineAsync() is { } line) paths.Add(line);
+                try
+                {
+                    using var reader = new StreamReader(pipe);
+                    while (await reader.ReadLineAsync() is { } line) paths.Add(line);
+                }
+                // A launch that broke off mid-send loses its files, not the listener.
+                catch (IOException ex) { Log(ex); continue; }
                 // With no files this only brings the window forward.
                 window.ReceiveFromOtherLaunch(paths.ToArray());
             }
