@@ -14,7 +14,8 @@ public static class Printers
         using var server = new LocalPrintServer();
         using var queues = server.GetPrintQueues(Kinds);
         // Sorted ignoring case, the same comparison Open uses to match a name.
-        return queues.Select(q => q.FullName).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+        // Each queue holds a native printer handle, so it is disposed once its name is read.
+        return queues.Select(q => { using (q) { return q.FullName; } }).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
     /// <summary>The printer Windows uses as its default, or null.</summary>
