@@ -10,12 +10,10 @@ using ObviTra.Core;
 using Microsoft.Win32;
 using Button = System.Windows.Controls.Button;
 using DataFormats = System.Windows.DataFormats;
-using KeyboardNav = System.Windows.Input.Keyboard;
 using MessageBox = System.Windows.MessageBox;
 using ModifierKeys = System.Windows.Input.ModifierKeys;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using OpenFolderDialog = Microsoft.Win32.OpenFolderDialog;
-using Point = System.Windows.Point;
 
 namespace ObviTra.App;
 
@@ -380,12 +378,12 @@ public partial class MainWindow : Window
             OnRemove(sender, e);
             e.Handled = true;
         }
-        else if (e.Key == Key.Up && KeyboardNav.Modifiers == ModifierKeys.Alt)
+        else if (e.Key == Key.Up && Keyboard.Modifiers == ModifierKeys.Alt)
         {
             Move(-1);
             e.Handled = true;
         }
-        else if (e.Key == Key.Down && KeyboardNav.Modifiers == ModifierKeys.Alt)
+        else if (e.Key == Key.Down && Keyboard.Modifiers == ModifierKeys.Alt)
         {
             Move(1);
             e.Handled = true;
