@@ -79,7 +79,7 @@ public static class Printers
                 : queue.IsInError ? "Error"
                 : queue.IsNotAvailable ? "Not available"
                 : queue.NeedUserIntervention ? "Needs attention"
-                : (string?)null;
+                : null;
             if (bad is not null)
             {
                 return new PrinterState(true, false, bad);
