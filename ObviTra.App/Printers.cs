@@ -2,7 +2,7 @@ using System.Printing;
 
 namespace ObviTra.App;
 
-/// <summary>What the service will be printing on.</summary>
+/// <summary>The printers the window can print on.</summary>
 public static class Printers
 {
     /// <summary>Local queues and connections to network printers.</summary>

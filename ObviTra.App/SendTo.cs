@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace ObviTra.App;
 
 /// <summary>
-/// The tray's Send to entry. The .lnk is written late-bound through WScript.Shell.
+/// ObviTra's entry in the Send to menu. The .lnk is written late-bound through WScript.Shell.
 /// </summary>
 public static class SendTo
 {

@@ -18,12 +18,12 @@ namespace ObviTra.App;
 /// <summary>
 /// Windows implementation of <see cref="IPrintBackend"/>.
 ///
-/// Documents (PDF, DOC(X), XLS(X), PPT(X), ODT, RTF, …) go to the bundled
-/// SumatraPDF; images to a WPF paginator; plain text to a WPF flow
-/// document. Every job mirrors the phone's settings onto the queue's
-/// ticket. Windows can't report whether a job left the spool, so *sent*
-/// (handed to the queue) and *printed* (paper came out) are different
-/// results – the phone shows which.
+/// Documents (PDF, XPS, EPUB) go to the bundled SumatraPDF; images to a
+/// WPF paginator; plain text to a WPF flow document; Office and web files
+/// to the app that owns them. Every job mirrors the window's settings onto
+/// the queue's ticket. An owning app doesn't report whether it printed, so
+/// *sent* (handed to that app) and *printed* (handed to the queue) are
+/// different results – the window shows which.
 /// </summary>
 public sealed class WindowsPrintBackend : IPrintBackend
 {
@@ -66,7 +66,7 @@ public sealed class WindowsPrintBackend : IPrintBackend
 
     /// <summary>
     /// Prints a document with the bundled SumatraPDF, which is given the
-    /// target printer and the phone's options on its command line. The
+    /// target printer and the window's options on its command line. The
     /// printer is checked first, so a missing one fails plainly instead of
     /// starting the engine.
     /// </summary>
@@ -96,8 +96,8 @@ public sealed class WindowsPrintBackend : IPrintBackend
 
         // WaitForExit on a timer rather than with no deadline: SumatraPDF
         // can come up showing a dialog nobody can see – a password-protected
-        // or damaged PDF – and one such file would otherwise hold its worker
-        // task and the queue's concurrency slot forever.
+        // or damaged PDF – and one such file would otherwise hold the whole
+        // run forever.
         using var limited = CancellationTokenSource.CreateLinkedTokenSource(abort);
         limited.CancelAfter(DocumentTimeout);
 
@@ -408,7 +408,7 @@ public sealed class WindowsPrintBackend : IPrintBackend
 
     /// <summary>
     /// Files printed by the app that owns their type, through its "printto"
-    /// verb. The phone's options other than copies can't be passed on; the
+    /// verb. The window's options other than copies can't be passed on; the
     /// app's own settings apply.
     /// </summary>
     private static async Task<PrintResult> PrintWithAppAsync(PrintJob job, string printer,
